@@ -249,16 +249,7 @@ namespace ProceduralPyrotechnics
             var emission = ps.emission;
             emission.enabled = false;
             if (atlas) // the 2x2 puff sheet; the glow uses one texture
-            {
-                var tsa = ps.textureSheetAnimation;
-                tsa.enabled = true;
-                tsa.mode = ParticleSystemAnimationMode.Grid;
-                tsa.numTilesX = 2;
-                tsa.numTilesY = 2;
-                tsa.animation = ParticleSystemAnimationType.WholeSheet;
-                tsa.frameOverTime = new ParticleSystem.MinMaxCurve(0f);
-                tsa.startFrame = new ParticleSystem.MinMaxCurve(0f, 4f);
-            }
+                ProceduralPyrotechnic.UseAtlas(ps);
             var r = ps.GetComponent<ParticleSystemRenderer>();
             r.material = mat;
             r.renderMode = ParticleSystemRenderMode.Billboard;

@@ -89,7 +89,7 @@ namespace ProceduralPyrotechnics
             // Dust races out along the ground ahead of the fireball. Emitted just above the
             // ground point, on a ring facing along the surface normal, spreading radially and
             // decelerating.
-            if (site.GroundDist >= 0f && site.GroundDist < r * 2f)
+            if (Settings.Instance.EnableGroundDust && site.GroundDist >= 0f && site.GroundDist < r * 2f)
             {
                 float W = strength * (1f - Mathf.Clamp01(site.GroundDist / (r * 2f)));
                 ParticleSystem surge = NewSystem("ShockDust", ProceduralPyrotechnic.DustMaterial());
