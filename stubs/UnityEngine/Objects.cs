@@ -349,8 +349,9 @@ namespace UnityEngine
             if (o.destroyed) return;
             if (o is GameObject go)
             {
-                foreach (var child in go.transform.children.ToArray()) DestroyNow(child.gameObject);
+                // Its own components first, then its children.
                 foreach (var c in go.components.ToArray()) if (!(c is Transform)) DestroyNow(c);
+                foreach (var child in go.transform.children.ToArray()) DestroyNow(child.gameObject);
                 go.transform.destroyed = go.destroyed = true;
                 go.transform.parent?.children.Remove(go.transform);
                 Objects.Remove(go);
