@@ -77,20 +77,17 @@ namespace ProceduralPyrotechnics
             _flames.Play();
             _rate = 20f + 25f * size;
 
-            if (s.EnableSound)
-            {
-                _crackle = gameObject.AddComponent<AudioSource>();
-                _crackle.clip = FireClip();
-                _crackle.loop = true;
-                _crackle.playOnAwake = false;
-                _crackle.spatialBlend = 1f;
-                _crackle.rolloffMode = AudioRolloffMode.Logarithmic;
-                _crackle.minDistance = Mathf.Max(5f, size * 3f);
-                _crackle.maxDistance = Mathf.Max(_crackle.minDistance + 1f, s.SoundMaxDistance * 0.2f);
-                _volume = Mathf.Clamp01(0.35f + 0.1f * cbrt) * Mathf.Clamp01(GameSettings.SHIP_VOLUME);
-                _crackle.volume = _volume;
-                _crackle.Play();
-            }
+            _crackle = gameObject.AddComponent<AudioSource>();
+            _crackle.clip = FireClip();
+            _crackle.loop = true;
+            _crackle.playOnAwake = false;
+            _crackle.spatialBlend = 1f;
+            _crackle.rolloffMode = AudioRolloffMode.Logarithmic;
+            _crackle.minDistance = Mathf.Max(5f, size * 3f);
+            _crackle.maxDistance = Mathf.Max(_crackle.minDistance + 1f, s.SoundMaxDistance * 0.2f);
+            _volume = Mathf.Clamp01(0.35f + 0.1f * cbrt) * Mathf.Clamp01(GameSettings.SHIP_VOLUME);
+            _crackle.volume = _volume;
+            if (s.EnableSound) _crackle.Play();
 
             // The air over the patch stays hot while it burns.
             BlastDamage.AddHeatZone(site.GroundPoint + site.GroundNormal * size * 0.5f, size * 2f, 60f, _life);
@@ -103,7 +100,14 @@ namespace ProceduralPyrotechnics
             _emitted += _rate * fade * Time.deltaTime;
             int n = (int)_emitted;
             if (n > 0) { _flames.Emit(n); _emitted -= n; }
-            if (_crackle != null) _crackle.volume = _volume * fade;
+            _crackle.volume = _volume * fade;
+            // It crackles only while sound is on.
+            bool sound = Settings.Instance.EnableSound;
+            if (sound != _crackle.isPlaying)
+            {
+                if (sound) _crackle.Play();
+                else _crackle.Stop();
+            }
             if (_age >= _life) Destroy(gameObject);
         }
 

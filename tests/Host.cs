@@ -79,6 +79,7 @@ namespace ProceduralPyrotechnics.Tests
         public static void Frames(int n, float dt = 0.02f)
         {
             for (int i = 0; i < n; i++) KSPHost.Frame(dt);
+            Assert.Empty(Engine.Errors); // an exception in a callback is logged by the engine, not thrown
         }
 
         public static void Seconds(float seconds) => Frames((int)Math.Ceiling(seconds / 0.02f));

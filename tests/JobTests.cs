@@ -273,12 +273,14 @@ namespace ProceduralPyrotechnics.Tests
             KSPHost.Frame();
             Assert.Contains("Procedural Pyrotechnics", KSPHost.Texts);
 
+            string[] tests = { "Small", "Medium", "Huge", "Full tank", "Empty tank", "Big tank", "SRB", "Monoprop", "Xenon", "Ore" };
             int before = Host.Live<ProceduralPyrotechnic>().Length;
-            KSPHost.Click("Medium");
-            KSPHost.Frame();
-            KSPHost.Click("Full tank");
-            KSPHost.Frame();
-            Assert.Equal(before + 2, Host.Live<ProceduralPyrotechnic>().Length);
+            foreach (string test in tests)
+            {
+                KSPHost.Click(test);
+                KSPHost.Frame();
+            }
+            Assert.Equal(before + tests.Length, Host.Live<ProceduralPyrotechnic>().Length);
 
             KSPHost.Click("Sparks");
             KSPHost.Frame();

@@ -218,7 +218,9 @@ namespace ProceduralPyrotechnics.Tests
             GroundFire fire = Assert.Single(Host.Live<GroundFire>());
             AudioSource crackle = fire.GetComponent<AudioSource>();
             Assert.True(crackle.loop && crackle.isPlaying);
+            s.EnableSound = false;
             Host.Frames(10);
+            Assert.False(crackle.isPlaying);
             Assert.True(fire.GetComponent<ParticleSystem>().Emitted > 0);
             Assert.True(probe.SkinFlux > 0.0, "the air over the fire is hot");
             Host.Seconds(30f);
