@@ -289,7 +289,7 @@ public class CameraFX : MonoBehaviour
 }
 
 [Flags]
-public enum ControlTypes : ulong { None = 0, CAMERACONTROLS = 1, THROTTLE = 2, All = ulong.MaxValue }
+public enum ControlTypes : ulong { None = 0, All = ulong.MaxValue }
 
 public static class InputLockManager
 {
@@ -306,7 +306,6 @@ public class EventVoid
     public EventVoid(string name) { this.name = name; }
     public void Add(OnEvent e) => _handlers.Add(e);
     public void Remove(OnEvent e) => _handlers.Remove(e);
-    public void Fire() { foreach (OnEvent e in _handlers.ToArray()) e(); }
 }
 
 public static class GameEvents
@@ -343,7 +342,6 @@ namespace CameraFXModules
     public class CameraFXCollection : List<CameraFXModule>
     {
         public void AddFX(CameraFXModule fx) { Add(fx); fx.OnFXAdded(this); }
-        public void RemoveFX(CameraFXModule fx) { if (Remove(fx)) fx.OnFXRemoved(this); }
     }
 
     public abstract class CameraFXModule

@@ -23,12 +23,6 @@ namespace UnityEngine
             System.Array.Copy(data, 0, _data, offsetSamples * channels, System.Math.Min(data.Length, _data.Length - offsetSamples * channels));
             return true;
         }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            System.Array.Copy(_data, offsetSamples * channels, data, 0, System.Math.Min(data.Length, _data.Length - offsetSamples * channels));
-            return true;
-        }
     }
 
     public class AudioSource : Behaviour
@@ -40,11 +34,10 @@ namespace UnityEngine
 
         /// <summary>Game time at which the last Play or PlayDelayed sounds; -1 before any.</summary>
         public float PlayedAt { get; private set; } = -1f;
-        public int Plays { get; private set; }
         bool _stopped = true;
 
         public void Play() => PlayDelayed(0f);
-        public void PlayDelayed(float delay) { PlayedAt = Time.time + delay; Plays++; _stopped = false; }
+        public void PlayDelayed(float delay) { PlayedAt = Time.time + delay; _stopped = false; }
         public void Stop() => _stopped = true;
 
         public bool isPlaying => !_stopped && clip != null && Time.time >= PlayedAt

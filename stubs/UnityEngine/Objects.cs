@@ -23,7 +23,6 @@ namespace UnityEngine
 
         // Deferred to the end of the frame, as in the engine.
         public static void Destroy(Object o) { if (!Dead(o)) Engine.QueueDestroy(o); }
-        public static void DestroyImmediate(Object o) { if (!Dead(o)) Engine.DestroyNow(o); }
         public static T[] FindObjectsOfType<T>() where T : Object => Engine.Live<T>().ToArray();
         public override string ToString() => name;
     }
@@ -114,7 +113,7 @@ namespace UnityEngine
         public T GetComponentInParent<T>() where T : class => gameObject.GetComponentInParent<T>();
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal readonly List<Transform> children = new List<Transform>();
         Transform _parent;
@@ -123,9 +122,6 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
-        public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
@@ -149,7 +145,6 @@ namespace UnityEngine
             set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
 
-        public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
@@ -178,7 +173,6 @@ namespace UnityEngine
     {
         internal bool started;
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
-        public void StopAllCoroutines() => Engine.Coroutines.RemoveAll(c => c.Owner == this);
     }
 
     public sealed class Coroutine
@@ -249,14 +243,13 @@ namespace UnityEngine
 
         /// <summary>Errors logged since the last Reset (Debug.LogError and exceptions from callbacks).</summary>
         public static readonly List<string> Errors = new List<string>();
-        public static bool Quiet;
 
         /// <summary>Called once a frame after LateUpdate; the KSP side applies the camera FX here.</summary>
         public static Action AfterLateUpdate;
 
         internal static void Write(string prefix, object message)
         {
-            if (!Quiet) Console.WriteLine(prefix + message);
+            Console.WriteLine(prefix + message);
         }
 
         public static IEnumerable<T> Live<T>() where T : class

@@ -45,7 +45,7 @@ namespace UnityEngine
 
         public struct Particle
         {
-            public Vector3 position, velocity;
+            public Vector3 position;
             public float startSize, startLifetime, remainingLifetime, rotation;
             public Color32 startColor;
             public uint randomSeed;
@@ -54,10 +54,8 @@ namespace UnityEngine
         public class MainModule
         {
             public MinMaxCurve startLifetime = 5f, startSize = 1f, startSpeed = 5f, startRotation, gravityModifier;
-            public MinMaxGradient startColor = Color.white;
             public int maxParticles = 1000;
             public bool playOnAwake = true, loop = true;
-            public float duration = 5f;
             public ParticleSystemSimulationSpace simulationSpace;
         }
 
@@ -67,7 +65,7 @@ namespace UnityEngine
         {
             public bool enabled = true;
             public ParticleSystemShapeType shapeType;
-            public float radius = 1f, radiusThickness = 1f, angle = 25f;
+            public float radius = 1f, radiusThickness = 1f;
         }
 
         public class ColorOverLifetimeModule { public bool enabled; public MinMaxGradient color; }
@@ -104,7 +102,6 @@ namespace UnityEngine
             public bool enabled;
             public float ratio;
             public MinMaxCurve lifetime, widthOverTrail;
-            public MinMaxGradient colorOverLifetime;
         }
 
         public MainModule main { get; } = new MainModule();

@@ -37,7 +37,6 @@ namespace UnityEngine
 
         public Material(Shader shader) { this.shader = shader; }
         public void SetTexture(string property, Texture t) { _props[Shader.PropertyToID(property)] = t; }
-        public Texture GetTexture(string property) => _props.TryGetValue(Shader.PropertyToID(property), out object t) ? t as Texture : null;
         public void SetColor(int id, Color c) { _props[id] = c; }
         public void SetFloat(int id, float v) { _props[id] = v; }
         public bool HasProperty(int id) => true;
@@ -54,9 +53,6 @@ namespace UnityEngine
         public void SetColor(int id, Color c) => Values[id] = c;
         public void SetMatrix(int id, Matrix4x4 m) => Values[id] = m;
         public void SetVectorArray(int id, Vector4[] v) => Values[id] = (Vector4[])v.Clone();
-        public float GetFloat(string name) => Values.TryGetValue(Shader.PropertyToID(name), out object v) ? (float)v : 0f;
-        public Vector4 GetVector(string name) => Values.TryGetValue(Shader.PropertyToID(name), out object v) ? (Vector4)v : Vector4.zero;
-        public Color GetColor(string name) => Values.TryGetValue(Shader.PropertyToID(name), out object v) ? (Color)v : Color.clear;
     }
 
     public enum TextureFormat { ARGB32, RGBA32 }
@@ -84,9 +80,7 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color c) => _pixels[y * width + x] = c;
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
         public void SetPixels(Color[] colors) => Array.Copy(colors, _pixels, _pixels.Length);
-        public Color[] GetPixels() => (Color[])_pixels.Clone();
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
 
         public void LoadRawTextureData(byte[] data)
@@ -110,14 +104,12 @@ namespace UnityEngine
         }
 
         public void SetPixels32(Color32[] colors) => _pixels = (Color32[])colors.Clone();
-        public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
     public class RenderTexture : Texture
     {
         public bool useMipMap, autoGenerateMips;
-        public bool IsCreated { get; private set; }
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
@@ -125,8 +117,8 @@ namespace UnityEngine
             this.height = height;
         }
 
-        public bool Create() => IsCreated = true;
-        public void Release() => IsCreated = false;
+        public bool Create() => true;
+        public void Release() { }
     }
 
     public sealed class Mesh : Object
@@ -188,7 +180,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -205,7 +196,6 @@ namespace UnityEngine
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
         public void GetPropertyBlock(MaterialPropertyBlock block) => block.Values = new Dictionary<int, object>(_block.Values);
         public void SetPropertyBlock(MaterialPropertyBlock block) => _block.Values = new Dictionary<int, object>(block.Values);
-        public MaterialPropertyBlock PropertyBlock => _block;
     }
 
     public class MeshRenderer : Renderer
@@ -233,8 +223,7 @@ namespace UnityEngine
         public int numCapVertices;
         public AnimationCurve widthCurve;
         public Color startColor, endColor;
-        public int Clears { get; private set; }
-        public void Clear() => Clears++;
+        public void Clear() { }
     }
 
     public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
@@ -296,16 +285,6 @@ namespace UnityEngine
     {
         public Keyframe[] keys;
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
-
-        public float Evaluate(float t)
-        {
-            if (keys.Length == 0) return 0f;
-            if (t <= keys[0].time) return keys[0].value;
-            for (int i = 1; i < keys.Length; i++)
-                if (t <= keys[i].time)
-                    return Mathf.Lerp(keys[i - 1].value, keys[i].value, Mathf.InverseLerp(keys[i - 1].time, keys[i].time, t));
-            return keys[keys.Length - 1].value;
-        }
     }
 
     public struct GradientColorKey
