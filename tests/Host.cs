@@ -24,6 +24,7 @@ namespace ProceduralPyrotechnics.Tests
             KSPHost.Reset();
             Settings.ResetToDefaults();
             Settings.Instance.EnableSound = sound;
+            if (Root != null && Directory.Exists(Root)) Directory.Delete(Root, true);
             Root = Path.Combine(Path.GetTempPath(), "pp-tests-" + Guid.NewGuid().ToString("N"));
             Copy(Path.Combine(AppContext.BaseDirectory, "GameData"), Path.Combine(Root, "GameData"));
             KSPHost.Boot(Root);

@@ -272,6 +272,9 @@ namespace ProceduralPyrotechnics.Tests
             button.SetTrue();
             KSPHost.Frame();
             Assert.Contains("Procedural Pyrotechnics", KSPHost.Texts);
+            KSPHost.MousePosition = new Vector2(100f, 100f); // over the window: the game's controls are locked
+            KSPHost.Frame();
+            Assert.True(InputLockManager.lockStack.ContainsKey("ProceduralPyrotechnicsGui"));
 
             string[] tests = { "Small", "Medium", "Huge", "Full tank", "Empty tank", "Big tank", "SRB", "Monoprop", "Xenon", "Ore" };
             int before = Host.Live<ProceduralPyrotechnic>().Length;
@@ -302,6 +305,7 @@ namespace ProceduralPyrotechnics.Tests
             KSPHost.Frame();
             Assert.Empty(KSPHost.Texts);
             Assert.False(button.IsOn);
+            Assert.Empty(InputLockManager.lockStack);
 
             // A later game reads the saved file back.
             string root = Host.Root;
