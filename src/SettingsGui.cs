@@ -57,7 +57,7 @@ namespace ProceduralPyrotechnics
             GUI.skin = HighLogic.Skin;
             _rect = GUILayout.Window(WindowId, _rect, DrawWindow,
                 "Procedural Pyrotechnics" );
-            if (_rect.Contains(Event.current.mousePosition))
+            if (_open && _rect.Contains(Event.current.mousePosition)) // Close may have run inside the window
                 InputLockManager.SetControlLock(ControlTypes.All, LockId);
             else
                 InputLockManager.RemoveControlLock(LockId);
