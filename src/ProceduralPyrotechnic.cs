@@ -63,7 +63,7 @@ namespace ProceduralPyrotechnics
             if (keepSmoke && s.RaymarchKeepParticleSmoke)
                 Smoke(site, s, s.RaymarchSecondaryParticleScale);
 
-            if (s.EnableLight) Flash(s);
+            if (s.EnableLight) Flash(site, s);
             if (s.EnableSparks) Sparks(site, s);
             if (s.EnableDebris) Debris(site, s);
             Shockwave.Spawn(site);
@@ -114,7 +114,7 @@ namespace ProceduralPyrotechnics
 
         // ---------------------------------------------------------------- extras
 
-        private void Flash(Settings s)
+        private void Flash(BlastSite site, Settings s)
         {
             if (!FxBudget.TakeLight()) return;
             _holdsLight = true;
@@ -127,7 +127,7 @@ namespace ProceduralPyrotechnics
             _lightPeak = s.LightIntensity * FxBudget.Flash();
             _lightLife = Mathf.Max(0.05f, s.FireLifetime);
             _light.intensity = _lightPeak;
-            _light.range = 60f;
+            _light.range = site.Radius * 8f;
             _life = Mathf.Max(_life, _lightLife);
         }
 

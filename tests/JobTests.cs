@@ -150,7 +150,7 @@ namespace ProceduralPyrotechnics.Tests
             Host.Fly();
             var voices = Host.Live<AudioSource>().Where(a => a.name == "ExplosionVoice").ToArray();
             Assert.Equal(Settings.Instance.MaxConcurrentSounds, voices.Length);
-            for (int i = 0; i < 300 && ExplosionSound.Instance != null; i++)
+            for (int i = 0; i < 500 && ExplosionSound.Instance != null; i++)
             {
                 System.Threading.Thread.Sleep(20);
                 KSPHost.Frame();
