@@ -79,11 +79,7 @@ namespace ProceduralPyrotechnics
         {
             float r = site.Radius;
             float life = Mathf.Max(0.1f, s.FireLifetime) * Mathf.Clamp(site.Profile.BurnScale, 0.5f, 2.5f);
-            ParticleSystem ps = NewSystem("Fire", GlowMaterial(), life);
-            ParticleSystem.MainModule m = ps.main;
-            m.startLifetime = new ParticleSystem.MinMaxCurve(life * 0.6f, life);
-            m.startSize = new ParticleSystem.MinMaxCurve(r * 0.6f, r * 1.1f);
-            m.startSpeed = new ParticleSystem.MinMaxCurve(r * 0.8f, r * 1.6f);
+            ParticleSystem ps = NewSystem("Fire", GlowMaterial(), life * 0.6f, life, r * 0.6f, r * 1.1f, r * 0.8f, r * 1.6f);
             Sphere(ps, r * 0.25f);
             Fade(ps, new Color(1f, 0.78f, 0.42f), new Color(0.9f, 0.25f, 0.05f), 1f);
             Grow(ps, 1.6f);
@@ -95,12 +91,9 @@ namespace ProceduralPyrotechnics
             float r = site.Radius;
             BlastProfile p = site.Profile;
             float life = Mathf.Max(0.2f, s.SmokeLifetime) * Mathf.Clamp(p.SmokeLife, 0.3f, 2.5f);
-            ParticleSystem ps = NewSystem("Smoke", DustMaterial(), life);
+            ParticleSystem ps = NewSystem("Smoke", DustMaterial(), life * 0.7f, life, r * 0.8f, r * 1.4f, r * 0.3f, r * 0.7f);
             UseAtlas(ps);
             ParticleSystem.MainModule m = ps.main;
-            m.startLifetime = new ParticleSystem.MinMaxCurve(life * 0.7f, life);
-            m.startSize = new ParticleSystem.MinMaxCurve(r * 0.8f, r * 1.4f);
-            m.startSpeed = new ParticleSystem.MinMaxCurve(r * 0.3f, r * 0.7f);
             m.startRotation = new ParticleSystem.MinMaxCurve(-Mathf.PI, Mathf.PI);
             m.gravityModifier = -0.05f * site.Atmosphere; // warm smoke rises in air
             Sphere(ps, r * 0.4f);
@@ -134,11 +127,8 @@ namespace ProceduralPyrotechnics
         private void Sparks(BlastSite site, Settings s)
         {
             float r = site.Radius, violence = Mathf.Lerp(0.7f, 1.3f, site.Profile.Violence);
-            ParticleSystem ps = NewSystem("Sparks", GlowMaterial(), 1.2f);
-            ParticleSystem.MainModule m = ps.main;
-            m.startLifetime = new ParticleSystem.MinMaxCurve(0.4f, 1.2f);
-            m.startSize = new ParticleSystem.MinMaxCurve(0.08f, 0.25f);
-            m.startSpeed = new ParticleSystem.MinMaxCurve(r * 4f * violence, r * 9f * violence);
+            ParticleSystem ps = NewSystem("Sparks", GlowMaterial(), 0.4f, 1.2f, 0.08f, 0.25f, r * 4f * violence, r * 9f * violence);
+            ParticleSystem.MainModule m = ps.main; // a struct in the engine: set through a copy
             m.gravityModifier = 1f;
             Sphere(ps, r * 0.2f);
             Fade(ps, new Color(1f, 0.9f, 0.6f), new Color(1f, 0.35f, 0.05f), 1f);
@@ -152,11 +142,8 @@ namespace ProceduralPyrotechnics
         private void Debris(BlastSite site, Settings s)
         {
             float r = site.Radius, debris = Mathf.Lerp(0.3f, 1.5f, site.Profile.Debris);
-            ParticleSystem ps = NewSystem("Debris", GlowMaterial(), 2.8f);
-            ParticleSystem.MainModule m = ps.main;
-            m.startLifetime = new ParticleSystem.MinMaxCurve(1.2f, 2.8f);
-            m.startSize = new ParticleSystem.MinMaxCurve(0.15f, 0.4f);
-            m.startSpeed = new ParticleSystem.MinMaxCurve(r * 2f, r * 5f * Mathf.Lerp(0.7f, 1.2f, site.Profile.Violence));
+            ParticleSystem ps = NewSystem("Debris", GlowMaterial(), 1.2f, 2.8f, 0.15f, 0.4f, r * 2f, r * 5f * Mathf.Lerp(0.7f, 1.2f, site.Profile.Violence));
+            ParticleSystem.MainModule m = ps.main; // a struct in the engine: set through a copy
             m.gravityModifier = 1f;
             Sphere(ps, r * 0.2f);
             Fade(ps, new Color(1f, 0.7f, 0.3f), new Color(0.6f, 0.2f, 0.05f), 1f);
@@ -217,8 +204,8 @@ namespace ProceduralPyrotechnics
 
         // ---------------------------------------------------------------- shared helpers
 
-        // A world-space burst child, emitted by hand.
-        private ParticleSystem NewSystem(string name, Material mat, float lifetime)
+        // A world-space burst child, emitted by hand, with its particles' lifetime, size and speed ranges.
+        private ParticleSystem NewSystem(string name, Material mat, float lifeMin, float lifeMax, float sizeMin, float sizeMax, float speedMin, float speedMax)
         {
             GameObject go = new GameObject(name);
             go.transform.SetParent(transform, false);
@@ -229,6 +216,9 @@ namespace ProceduralPyrotechnics
             main.loop = false;
             main.simulationSpace = ParticleSystemSimulationSpace.World;
             main.maxParticles = 256;
+            main.startLifetime = new ParticleSystem.MinMaxCurve(lifeMin, lifeMax);
+            main.startSize = new ParticleSystem.MinMaxCurve(sizeMin, sizeMax);
+            main.startSpeed = new ParticleSystem.MinMaxCurve(speedMin, speedMax);
             ParticleSystem.EmissionModule em = ps.emission;
             em.enabled = false;
             ParticleSystemRenderer rend = go.GetComponent<ParticleSystemRenderer>();
@@ -236,7 +226,7 @@ namespace ProceduralPyrotechnics
             rend.renderMode = ParticleSystemRenderMode.Billboard;
             rend.sortMode = ParticleSystemSortMode.Distance;
             ps.Play();
-            _life = Mathf.Max(_life, lifetime);
+            _life = Mathf.Max(_life, lifeMax);
             return ps;
         }
 
