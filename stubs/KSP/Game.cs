@@ -8,12 +8,12 @@ using UnityEngine;
 
 public delegate void Callback();
 
-public enum GameScenes { LOADING, LOADINGBUFFER, MAINMENU, SETTINGS, CREDITS, SPACECENTER, EDITOR, FLIGHT, TRACKSTATION, PSYSTEM }
+public enum GameScenes { LOADING, MAINMENU, SPACECENTER, EDITOR, FLIGHT, TRACKSTATION }
 
 [AttributeUsage(AttributeTargets.Class)]
 public class KSPAddon : Attribute
 {
-    public enum Startup { Instantly = -2, EveryScene = -1, MainMenu = 2, Settings = 3, Credits = 4, SpaceCentre = 5, EditorAny = 6, Flight = 7, TrackingStation = 8 }
+    public enum Startup { Instantly = -2, EveryScene = -1, MainMenu = 2, SpaceCentre = 5, EditorAny = 6, Flight = 7, TrackingStation = 8 }
     public readonly Startup startup;
     public readonly bool once;
     public KSPAddon(Startup startup, bool once) { this.startup = startup; this.once = once; }
@@ -64,9 +64,6 @@ public struct Vector3d
     public Vector3d normalized { get { double m = magnitude; return m > 1e-12 ? this / m : new Vector3d(); } }
     public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.x - b.x, a.y - b.y, a.z - b.z);
-    public static Vector3d operator +(Vector3d a, Vector3 b) => a + (Vector3d)b;
-    public static Vector3d operator +(Vector3 a, Vector3d b) => (Vector3d)a + b;
-    public static Vector3d operator -(Vector3d a, Vector3 b) => a - (Vector3d)b;
     public static Vector3d operator -(Vector3 a, Vector3d b) => (Vector3d)a - b;
     public static Vector3d operator -(Vector3d a) => new Vector3d(-a.x, -a.y, -a.z);
     public static Vector3d operator *(Vector3d a, double k) => new Vector3d(a.x * k, a.y * k, a.z * k);
@@ -144,7 +141,7 @@ public class Vessel : MonoBehaviour
     public Vector3d CoMD => CoM;
 }
 
-public enum PartStates { IDLE, ACTIVE, DEACTIVATED, DEAD }
+public enum PartStates { IDLE, DEAD }
 
 public class PartResourceDefinition
 {
@@ -289,7 +286,7 @@ public class CameraFX : MonoBehaviour
 }
 
 [Flags]
-public enum ControlTypes : ulong { None = 0, All = ulong.MaxValue }
+public enum ControlTypes : ulong { All = ulong.MaxValue }
 
 public static class InputLockManager
 {
@@ -337,7 +334,7 @@ public class GameDatabase
 namespace CameraFXModules
 {
     [Flags]
-    public enum Views { None = 0, FlightExternal = 1, FlightInternal = 2, IVA = 4, MapView = 8 }
+    public enum Views { FlightExternal = 1, FlightInternal = 2 }
 
     public class CameraFXCollection : List<CameraFXModule>
     {
@@ -370,7 +367,7 @@ namespace KSP.UI.Screens
     public class ApplicationLauncher
     {
         [Flags]
-        public enum AppScenes { NEVER = 0, SPACECENTER = 1, FLIGHT = 2, MAPVIEW = 4, VAB = 8, SPH = 16, TRACKSTATION = 32, ALWAYS = 63 }
+        public enum AppScenes { FLIGHT = 2 }
 
         public static ApplicationLauncher Instance;
         public static bool Ready;

@@ -2,22 +2,22 @@
 // or set, and simulate nothing. Written for this project's tests and example, not Unity's code.
 namespace UnityEngine
 {
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh }
-    public enum ParticleSystemSortMode { None, Distance, OldestInFront, YoungestInFront }
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemShapeType { Sphere, Hemisphere, Cone, Box, Circle }
-    public enum ParticleSystemAnimationMode { Grid, Sprites }
-    public enum ParticleSystemAnimationType { WholeSheet, SingleRow }
-    public enum ParticleSystemCollisionType { Planes, World }
-    public enum ParticleSystemCollisionMode { Collision3D, Collision2D }
+    public enum ParticleSystemRenderMode { Billboard, Stretch }
+    public enum ParticleSystemSortMode { Distance }
+    public enum ParticleSystemSimulationSpace { Local, World }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear }
+    public enum ParticleSystemShapeType { Sphere, Circle }
+    public enum ParticleSystemAnimationMode { Grid }
+    public enum ParticleSystemAnimationType { WholeSheet }
+    public enum ParticleSystemCollisionType { World }
+    public enum ParticleSystemCollisionMode { Collision3D }
     public enum ParticleSystemCollisionQuality { High, Medium, Low }
 
     public class ParticleSystemRenderer : Renderer
     {
         public ParticleSystemRenderMode renderMode;
         public ParticleSystemSortMode sortMode;
-        public float maxParticleSize = 0.5f, velocityScale, lengthScale = 2f;
+        public float maxParticleSize = 0.5f, velocityScale;
         public Material trailMaterial;
     }
 
@@ -30,7 +30,6 @@ namespace UnityEngine
             public MinMaxCurve(float constant) { constantMin = constantMax = curveMultiplier = constant; curve = null; }
             public MinMaxCurve(float min, float max) { constantMin = min; constantMax = max; curveMultiplier = max; curve = null; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) { constantMin = constantMax = curveMultiplier = multiplier; this.curve = curve; }
-            public float constant => constantMax;
             public static implicit operator MinMaxCurve(float v) => new MinMaxCurve(v);
         }
 
@@ -38,9 +37,7 @@ namespace UnityEngine
         {
             public Color color;
             public Gradient gradient;
-            public MinMaxGradient(Color color) { this.color = color; gradient = null; }
             public MinMaxGradient(Gradient gradient) { color = Color.white; this.gradient = gradient; }
-            public static implicit operator MinMaxGradient(Color c) => new MinMaxGradient(c);
         }
 
         public struct Particle
@@ -76,7 +73,7 @@ namespace UnityEngine
         {
             public bool enabled;
             public ParticleSystemSimulationSpace space;
-            public MinMaxCurve x, y, z;
+            public MinMaxCurve z;
         }
 
         public class TextureSheetAnimationModule
@@ -115,16 +112,14 @@ namespace UnityEngine
         public CollisionModule collision { get; } = new CollisionModule();
         public TrailModule trails { get; } = new TrailModule();
 
-        public bool isPlaying { get; private set; }
         public int particleCount { get; private set; }
         /// <summary>All particles emitted so far (the stand-in keeps counts, not particles).</summary>
         public int Emitted { get; private set; }
 
-        public void Play() => isPlaying = true;
+        public void Play() { }
 
         public void Stop(bool withChildren, ParticleSystemStopBehavior behavior)
         {
-            isPlaying = false;
             if (behavior == ParticleSystemStopBehavior.StopEmittingAndClear) particleCount = 0;
         }
 

@@ -4,8 +4,8 @@ using System;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force, Impulse, VelocityChange, Acceleration }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
+    public enum ForceMode { Impulse, VelocityChange, Acceleration }
 
     public struct RaycastHit
     {
@@ -13,7 +13,6 @@ namespace UnityEngine
         public Vector3 normal;
         public float distance;
         public Collider collider;
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public abstract class Collider : Component
@@ -90,7 +89,6 @@ namespace UnityEngine
                 case ForceMode.VelocityChange: velocity += force; break;
                 case ForceMode.Impulse: velocity += force / mass; break;
                 case ForceMode.Acceleration: velocity += force * Time.fixedDeltaTime; break;
-                default: velocity += force * (Time.fixedDeltaTime / mass); break;
             }
         }
     }

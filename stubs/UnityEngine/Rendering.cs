@@ -38,7 +38,6 @@ namespace UnityEngine
         public Material(Shader shader) { this.shader = shader; }
         public void SetTexture(string property, Texture t) { _props[Shader.PropertyToID(property)] = t; }
         public void SetColor(int id, Color c) { _props[id] = c; }
-        public void SetFloat(int id, float v) { _props[id] = v; }
         public bool HasProperty(int id) => true;
     }
 
@@ -57,13 +56,12 @@ namespace UnityEngine
 
     public enum TextureFormat { ARGB32, RGBA32 }
     public enum TextureWrapMode { Repeat, Clamp }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FilterMode { Bilinear }
     public enum RenderTextureFormat { ARGB32 }
 
     public class Texture : Object
     {
         public int width { get; protected set; }
-        public int height { get; protected set; }
         public TextureWrapMode wrapMode;
         public FilterMode filterMode = FilterMode.Bilinear;
     }
@@ -75,7 +73,6 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
             this.width = width;
-            this.height = height;
             _pixels = new Color[width * height];
         }
 
@@ -93,13 +90,10 @@ namespace UnityEngine
     public class Texture3D : Texture
     {
         Color32[] _pixels;
-        public int depth { get; }
 
         public Texture3D(int width, int height, int depth, TextureFormat format, bool mipChain)
         {
             this.width = width;
-            this.height = height;
-            this.depth = depth;
             _pixels = new Color32[width * height * depth];
         }
 
@@ -114,7 +108,6 @@ namespace UnityEngine
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
             this.width = width;
-            this.height = height;
         }
 
         public bool Create() => true;
@@ -226,7 +219,7 @@ namespace UnityEngine
         public void Clear() { }
     }
 
-    public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
+    public enum DepthTextureMode { Depth = 1 }
 
     public class Camera : Behaviour
     {
@@ -257,8 +250,8 @@ namespace UnityEngine
             => _buffers.TryGetValue(evt, out var list) ? list.ToArray() : new CommandBuffer[0];
     }
 
-    public enum LightType { Spot, Directional, Point }
-    public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
+    public enum LightType { Point }
+    public enum LightRenderMode { ForcePixel }
 
     public class Light : Behaviour
     {
@@ -309,10 +302,10 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
-    public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume }
-    public enum CameraEvent { BeforeForwardAlpha, AfterForwardAlpha, AfterEverything }
+    public enum ShadowCastingMode { Off }
+    public enum ReflectionProbeUsage { Off }
+    public enum LightProbeUsage { Off }
+    public enum CameraEvent { AfterForwardAlpha }
     public enum BuiltinRenderTextureType { CameraTarget }
 
     public struct RenderTargetIdentifier
