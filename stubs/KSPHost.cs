@@ -112,7 +112,6 @@ public static class KSPHost
 
     public static Vector2 MousePosition
     {
-        get => Event.current.mousePosition;
         set => Event.current.mousePosition = value;
     }
 

@@ -25,6 +25,41 @@ namespace ProceduralPyrotechnics.Tests
         }
 
         [Fact]
+        public void FlightStart_WarmsTheCloudShaderAndFiresASilentWarmUpBlast_ThenTearsBothDown()
+        {
+            Host.Boot(sound: true);
+            Host.Camera(new Vector3(0f, 50f, -400f));
+            Host.Stand("fuelTank", 0f);
+            Settings s = Settings.Instance;
+            s.EnableCameraShake = true;
+            for (int i = 0; i < 500 && !ExplosionCloud.IsAvailable; i++) System.Threading.Thread.Sleep(20);
+            KSPHost.LoadScene(GameScenes.FLIGHT);
+            KSPHost.Frame();
+            System.Threading.Thread.Sleep(2000); // the pool's first boom clips finish on their threads
+            var voices = Host.Live<AudioSource>().Where(a => a.name == "ExplosionVoice").ToArray();
+
+            bool cube = false, blast = false;
+            float shake = 0f;
+            for (int i = 0; i < 400; i++) // 8 s: past the latest a shake or boom can arrive
+            {
+                Host.Frames(1);
+                cube |= Host.Live<Transform>().Any(t => t.name == "ProceduralPyrotechnicWarmup");
+                blast |= Host.Live<ProceduralPyrotechnic>().Length > 0;
+                shake = Mathf.Max(shake, KSPHost.CameraShake);
+                if (i == 10)
+                {
+                    Assert.True(cube && blast, "warm-up cube " + cube + ", blast " + blast);
+                    Assert.DoesNotContain(Host.Live<Transform>(), t => t.name == "ProceduralPyrotechnicWarmup");
+                    Assert.Empty(Host.Live<ProceduralPyrotechnic>());
+                    Assert.True(s.EnableSound && s.EnableCameraShake, "the settings it switched off are back");
+                }
+            }
+            Assert.NotEmpty(voices);
+            Assert.All(voices, v => Assert.Equal(-1f, v.PlayedAt));
+            Assert.Equal(0f, shake);
+        }
+
+        [Fact]
         public void PartExplodes_BlastSizedFromContents_StockHiddenUnlessDisabled()
         {
             Host.Boot();

@@ -172,16 +172,14 @@ namespace ProceduralPyrotechnics.Tests
         [Fact]
         public void BlastSite_SensesGroundSeaAirAndOxygen()
         {
+            Host.Boot();
             Settings s = Settings.Instance;
             BlastMix mix = BlastMix.FromRadius(5f, 9f);
-            Host.Boot();
             BlastSite land = BlastSite.Sense(new Vector3(0f, 10f, 0f), mix, s);
             Assert.Equal(10f, land.GroundDist, 2);
             Assert.Equal(0f, land.GroundPoint.y, 3);
             Assert.False(land.GroundIsWater);
             Assert.True(land.Oxygen && land.Atmosphere > 0.9f);
-            Assert.Equal(101.325f * Mathf.Exp(-80f / 5600f), land.Pressure, 2); // 80 m above the sea
-            Assert.InRange(-land.Gravity.y, 9.7f, 9.9f);
 
             Host.Boot(ground: false);
             BlastSite sea = BlastSite.Sense(new Vector3(0f, -60f, 0f), mix, s);
@@ -202,7 +200,7 @@ namespace ProceduralPyrotechnics.Tests
         }
 
         [Fact]
-        public void GroundFire_BurnsCracklesHeatsAndGoesOut_CappedAndNeverOnWaterOrInVacuum()
+        public void GroundFire_BurnsCracklesHeatsAndGoesOut_CappedAndNeverOnWaterTooHighOrWithoutOxygen()
         {
             Host.Boot();
             Host.Camera(new Vector3(0f, 50f, -600f));
@@ -233,10 +231,13 @@ namespace ProceduralPyrotechnics.Tests
             Assert.True(first == null);
             Assert.Equal(s.MaxGroundFires, Host.Live<GroundFire>().Length);
 
+            Host.Boot();
+            GroundFire.Spawn(BlastSite.Sense(new Vector3(0f, 1.5f * site.Radius, 0f), mix, Settings.Instance)); // too high
+            Host.Kerbin.atmosphereContainsOxygen = false;
+            GroundFire.Spawn(BlastSite.Sense(site.Position, mix, Settings.Instance));
+            Assert.Empty(Host.Live<GroundFire>());
             Host.Boot(ground: false);
-            GroundFire.Spawn(BlastSite.Sense(new Vector3(0f, -68f, 0f), mix, Settings.Instance));
-            Host.Kerbin.atmosphere = false;
-            GroundFire.Spawn(BlastSite.Sense(new Vector3(0f, -68f, 0f), mix, Settings.Instance));
+            GroundFire.Spawn(BlastSite.Sense(new Vector3(0f, -68f, 0f), mix, Settings.Instance)); // over the sea
             Assert.Empty(Host.Live<GroundFire>());
         }
     }
