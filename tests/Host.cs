@@ -68,13 +68,13 @@ namespace ProceduralPyrotechnics.Tests
             return p;
         }
 
-        /// <summary>Enters flight once the noise volume is ready, and lets the mod's start-up (warm-up blast included) finish.</summary>
-        public static void Fly()
+        /// <summary>Enters flight once the noise volume is ready, then runs frames: by default enough for the mod's start-up (warm-up blast included) to finish.</summary>
+        public static void Fly(int frames = 12)
         {
             for (int i = 0; i < 500 && !ExplosionCloud.IsAvailable; i++) Thread.Sleep(20);
             KSPHost.Frame();
             KSPHost.LoadScene(GameScenes.FLIGHT);
-            Frames(12);
+            Frames(frames);
         }
 
         public static void Frames(int n, float dt = 0.02f)

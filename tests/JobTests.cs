@@ -32,9 +32,7 @@ namespace ProceduralPyrotechnics.Tests
             Host.Stand("fuelTank", 0f);
             Settings s = Settings.Instance;
             s.EnableCameraShake = true;
-            for (int i = 0; i < 500 && !ExplosionCloud.IsAvailable; i++) System.Threading.Thread.Sleep(20);
-            KSPHost.LoadScene(GameScenes.FLIGHT);
-            KSPHost.Frame();
+            Host.Fly(frames: 1);
             System.Threading.Thread.Sleep(2000); // the pool's first boom clips finish on their threads
             var voices = Host.Live<AudioSource>().Where(a => a.name == "ExplosionVoice").ToArray();
 
