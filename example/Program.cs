@@ -49,6 +49,7 @@ static class Program
         Console.WriteLine("Exploding " + tank.partInfo.title + " (" + string.Join(", ",
             Enumerable.Range(0, tank.Resources.Count).Select(i => tank.Resources[i].amount + " " + tank.Resources[i].resourceName)) + ")");
         float t0 = Time.time;
+        Vector3 tankAt = tank.transform.position;
         tank.explode();
 
         string look = null;
@@ -80,7 +81,7 @@ static class Program
             fire = fire ?? KSPHost.Live<GroundFire>().FirstOrDefault();
         }
 
-        float camDist = Vector3.Distance(camGo.transform.position, tank.transform.position);
+        float camDist = Vector3.Distance(camGo.transform.position, tankAt);
         Console.WriteLine("Look:            " + (look ?? "none") + (radius > 0f ? $", radius {radius:0.0} m" : ""));
         Console.WriteLine("Sound:           " + (boom != null ? $"boom at {boom.transform.position}, {boom.PlayedAt - t0:0.00} s after the blast (camera {camDist:0} m away)" : "none"));
         Console.WriteLine("Shock front:     " + (shock ? "drawn" : "none"));

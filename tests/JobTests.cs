@@ -55,6 +55,21 @@ namespace ProceduralPyrotechnics.Tests
             Assert.NotEmpty(voices);
             Assert.All(voices, v => Assert.Equal(-1f, v.PlayedAt));
             Assert.Equal(0f, shake);
+
+            // A real blast in the frames before the tear-down keeps its cloud and shock front; the warm-up's go.
+            Host.Boot();
+            Host.Camera(new Vector3(0f, 50f, -400f));
+            Part tank = Host.Stand("fuelTank", 0f);
+            Settings.Instance.MergeWindow = 0f;
+            Host.Fly(frames: 1);
+            for (int i = 0; i < 20 && Host.Live<ProceduralPyrotechnic>().Length == 0; i++) Host.Frames(1);
+            tank.explode();
+            Host.Frames(1);
+            MonoBehaviour cloud = ProceduralPyrotechnic.LastCloud;
+            Shockwave front = Shockwave.Last;
+            Host.Frames(2);
+            Assert.Same(cloud, Assert.Single(Host.Live<ExplosionCloud>()));
+            Assert.Same(front, Assert.Single(Host.Live<Shockwave>()));
         }
 
         [Fact]
@@ -114,8 +129,8 @@ namespace ProceduralPyrotechnics.Tests
             Assert.Contains(blasts, x => x.transform.position == far);
         }
 
-        // A big tank goes off beside a probe core and a building, with a second tank farther out.
-        static (Part near, Part far, DestructibleBuilding building) BigBlast(bool indestructible = false, bool noCrash = false)
+        // A big tank goes off beside a probe core and a building, with two more tanks farther out, one of them empty.
+        static (Part near, Part far, Part farEmpty, DestructibleBuilding building) BigBlast(bool indestructible = false, bool noCrash = false)
         {
             Host.Boot();
             HighLogic.CurrentGame.Parameters.Difficulty.IndestructibleFacilities = indestructible;
@@ -123,7 +138,9 @@ namespace ProceduralPyrotechnics.Tests
             Host.Camera(new Vector3(0f, 50f, -600f));
             Part tank = Host.Stand("Size3LargeTank", 0f);
             Part near = Host.Stand("probeCoreOcto", 4f);
-            Part far = Host.Stand("fuelTank", 80f);
+            Part far = Host.Stand("fuelTank", 80f), farEmpty = Host.Stand("fuelTank", -80f);
+            farEmpty.Resources[0].amount = farEmpty.Resources[1].amount = 0;
+            farEmpty.Rigidbody.mass = farEmpty.mass + farEmpty.resourceMass; // as the game weighs it
             var b = new GameObject("Hangar");
             var building = b.AddComponent<DestructibleBuilding>();
             building.DemolitionFXPrefab = b.AddComponent<VFXSequencer>();
@@ -134,22 +151,24 @@ namespace ProceduralPyrotechnics.Tests
             Host.Fly();
             tank.explode();
             Host.Frames(25);
-            return (near, far, building);
+            return (near, far, farEmpty, building);
         }
 
         [Fact]
         public void BlastDamage_BreaksNearPushesFarWrecksBuildingsAndHeats()
         {
-            var (near, far, building) = BigBlast();
+            var (near, far, farEmpty, building) = BigBlast();
             Assert.True(near == null || near.State == PartStates.DEAD);
             Assert.True(far != null && far.State != PartStates.DEAD);
             Assert.True(far.Rigidbody.velocity.x > 0.1f, "pushed away: " + far.Rigidbody.velocity);
+            // The same push is an impulse: the full tank, nine times the empty one's mass, flies a ninth as fast.
+            Assert.Equal(9f, farEmpty.Rigidbody.velocity.magnitude / far.Rigidbody.velocity.magnitude, 2);
             Assert.True(building.IsDestroyed);
             Assert.Equal(0, building.DemolitionFXPrefab.Plays); // the stock demolition effect stays off
 
             Assert.False(BigBlast(indestructible: true).building.IsDestroyed);
 
-            (near, _, building) = BigBlast(noCrash: true);
+            (near, _, _, building) = BigBlast(noCrash: true);
             Assert.False(building.IsDestroyed);
             Assert.True(near != null && near.State != PartStates.DEAD);
             Assert.True(near.SkinFlux > 0.0, "in the fire's heat zone");

@@ -182,7 +182,7 @@ namespace ProceduralPyrotechnics
                 _light.type = LightType.Point;
                 _light.renderMode = LightRenderMode.ForcePixel;
                 _light.range = _radius * 7f;
-                _lightPeak = NoiseFrequency * s.LightIntensity
+                _lightPeak = s.LightIntensity
                            * Mathf.Clamp(_radius / 3f, 0.6f, 3f) * Mathf.Lerp(0.35f, 1f, prof.Fire)
                            * (1f - 0.6f * prof.FlameClear);    // thin fuel burns clear: less flame, less light
             }

@@ -179,7 +179,7 @@ namespace ProceduralPyrotechnics
                     Vector3 a = h.Push;
                     float accel = a.magnitude / Mathf.Max(0.001f, rb.mass);
                     if (accel > 60f) a *= 60f / accel;
-                    rb.AddForce(a, ForceMode.VelocityChange);
+                    rb.AddForce(a, ForceMode.Impulse);
                 }
                 _hits.RemoveAt(i);
             }

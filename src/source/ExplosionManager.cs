@@ -74,6 +74,8 @@ namespace ProceduralPyrotechnics
             Settings s = Settings.Instance;
             bool prevSound = s.EnableSound, prevShake = s.EnableCameraShake;
             ProceduralPyrotechnic fx = null;
+            MonoBehaviour cloud = null;
+            Shockwave shock = null;
             try
             {
                 s.EnableSound = false;
@@ -85,6 +87,8 @@ namespace ProceduralPyrotechnics
                 // Place the test shot behind the camera and below the vessel, out of view.
                 Vector3 side = cam != null ? -cam.transform.forward : -up;
                 fx = ProceduralPyrotechnic.CreateTest(vessel.CoM + side * 3000f - up * 1500f, 6f);
+                cloud = ProceduralPyrotechnic.LastCloud;
+                shock = Shockwave.Last;
             }
             catch (System.Exception e)
             {
@@ -103,9 +107,8 @@ namespace ProceduralPyrotechnics
             try
             {
                 if (fx != null) Destroy(fx.gameObject);
-                if (ProceduralPyrotechnic.LastCloud != null)
-                    Destroy(ProceduralPyrotechnic.LastCloud.gameObject);
-                if (Shockwave.Last != null) Destroy(Shockwave.Last.gameObject);
+                if (cloud != null) Destroy(cloud.gameObject);
+                if (shock != null) Destroy(shock.gameObject);
                 Fragments.ClearAll();
             }
             catch (System.Exception e)

@@ -67,7 +67,7 @@ namespace ProceduralPyrotechnics
             var x = new float[n * channels];
             if (channels >= 2)
             {
-                for (int i = 0; i < n; i++) { x[2 * i] = (float)(left[i] * outPeak); x[2 * i + 1] = (float)(right[i] * outPeak); }
+                for (int i = 0; i < n; i++) { x[channels * i] = (float)(left[i] * outPeak); x[channels * i + 1] = (float)(right[i] * outPeak); }
             }
             else
             {
