@@ -227,7 +227,7 @@ namespace ProceduralPyrotechnics
             }
             meanH /= _model.Count;
 
-            // The box IS the proxy now. Size and centre both come from the model's per-frame bound.
+            // The box is the proxy: size and centre both come from the model's per-frame bound.
             var boxMin = new Vector3(_bmin[0], _bmin[1], _bmin[2]);
             var boxMax = new Vector3(_bmax[0], _bmax[1], _bmax[2]);
             _proxy.localPosition = (boxMin + boxMax) * 0.5f;
@@ -295,7 +295,7 @@ namespace ProceduralPyrotechnics
         {
             if (body == null || !body.atmosphere) return 0f;
             double altitude = body.GetAltitude(position);
-            double atm = body.GetPressure(altitude) / 101.325;
+            double atm = body.GetPressure(altitude) / BlastMix.SeaLevelKPa;
             return Mathf.Clamp01(1f - Mathf.Exp(-3f * (float)atm));
         }
 

@@ -57,7 +57,7 @@ namespace ProceduralPyrotechnics
             Settings s = Settings.Instance;
             _renderer = mr;
             // The unit cube is scaled so the fireball volume spans the requested world radius.
-            float k = worldRadius * 2.4166667f;
+            float k = worldRadius * (2f * SimRadius / BaseSimRadius);
             transform.localScale = new Vector3(k, k, k);
             _lifetime = Mathf.Max(0.2f, s.RaymarchLifetime);
 
@@ -72,8 +72,8 @@ namespace ProceduralPyrotechnics
             _mpb = new MaterialPropertyBlock();
             _renderer.GetPropertyBlock(_mpb);
             _mpb.SetFloat(IdSeed,        UnityEngine.Random.value * 1000f);
-            _mpb.SetFloat(IdEnergy,      Mathf.Clamp(s.RaymarchEnergy, 0.1f, 5f));
-            _mpb.SetFloat(IdReactivity,  Mathf.Clamp(s.RaymarchReactivity, 0f, 10f));
+            _mpb.SetFloat(IdEnergy,      Mathf.Clamp(s.RaymarchEnergy, Settings.RaymarchEnergyMin, Settings.RaymarchEnergyMax));
+            _mpb.SetFloat(IdReactivity,  Mathf.Clamp(s.RaymarchReactivity, Settings.RaymarchReactivityMin, Settings.RaymarchReactivityMax));
             _mpb.SetFloat(IdExposure,    s.RaymarchExposure);
             _mpb.SetFloat(IdSamples,     AdaptiveSamples(worldRadius, s));
             _mpb.SetFloat(IdDepthOcclusion, s.RaymarchDepthOcclusion ? 1f : 0f);

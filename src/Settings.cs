@@ -101,7 +101,7 @@ namespace ProceduralPyrotechnics
 		public int    MaxConcurrentSounds  = 32;
 		public int    SoundRevision        = 0;
 
-		// raymarch DSP caps
+		// raymarch energy and reactivity ranges
 		public const float RaymarchEnergyMin     = 0.1f;
 		public const float RaymarchEnergyMax     = 5.0f;
 		public const float RaymarchReactivityMin = 0f;
