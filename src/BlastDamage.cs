@@ -66,7 +66,7 @@ namespace ProceduralPyrotechnics
             float air = ExplosionCloud.AtmosphereAt(pos, body);
             // Oxygen in the surrounding air lets surplus fuel burn too.
             bool oxy = body != null && body.atmosphere && body.atmosphereContainsOxygen && air > 0.02f;
-            float pa = body != null && body.atmosphere ? (float)body.GetPressure(body.GetAltitude(pos)) : 0f;
+            float pressure = body != null && body.atmosphere ? (float)body.GetPressure(body.GetAltitude(pos)) : 0f;
             float tnt = mix.TntEquivalent(oxy, air, s.BlastDamageScale);
             if (tnt < 0.05f) return;
             float burn = mix.BurningMass(oxy, air);
@@ -78,7 +78,7 @@ namespace ProceduralPyrotechnics
 
             // Search radius: out to where the overpressure falls below 1 kPa.
             float searchRange = 1f;
-            while (searchRange < 3000f && BlastMix.Overpressure(searchRange, tnt, pa) > 1f) searchRange *= 1.25f;
+            while (searchRange < 3000f && BlastMix.Overpressure(searchRange, tnt, pressure) > 1f) searchRange *= 1.25f;
 
             float soundSpeed = air > 0.02f ? 343f : 1500f;
             float now = Time.time;
@@ -102,12 +102,12 @@ namespace ProceduralPyrotechnics
 
                     float radius = PartRadius(p);
                     float distEff = Mathf.Max(0.3f, dist - radius * 0.6f);
-                    float kpa = BlastMix.Overpressure(distEff, tnt, pa);
+                    float kpa = BlastMix.Overpressure(distEff, tnt, pressure);
                     if (kpa < 1f) continue;
 
                     // Impulse over the part's cross-section drives the push.
                     float area = Mathf.PI * radius * radius;
-                    float impulse = BlastMix.Impulse(distEff, tnt, pa) * area * 0.001f * 4f
+                    float impulse = BlastMix.Impulse(distEff, tnt, pressure) * area * 0.001f * 4f
                                     * s.BlastForceScale;
                     Vector3 dir = dist > 0.01f ? delta / dist : UnityEngine.Random.onUnitSphere;
 
@@ -121,7 +121,7 @@ namespace ProceduralPyrotechnics
                 }
             }
 
-            if (s.BlastDamagesBuildings && !noCrash) DamageBuildings(pos, tnt, pa);
+            if (s.BlastDamagesBuildings && !noCrash) DamageBuildings(pos, tnt, pressure);
         }
 
         private float PartRadius(Part p)
@@ -177,8 +177,8 @@ namespace ProceduralPyrotechnics
                 if (rb != null && !rb.isKinematic && h.Push.sqrMagnitude > 1e-8f)
                 {
                     Vector3 a = h.Push;
-                    float accel = a.magnitude / Mathf.Max(0.001f, rb.mass);
-                    if (accel > 60f) a *= 60f / accel;
+                    float deltaV = a.magnitude / Mathf.Max(0.001f, rb.mass);
+                    if (deltaV > 60f) a *= 60f / deltaV;
                     rb.AddForce(a, ForceMode.Impulse);
                 }
                 _hits.RemoveAt(i);
@@ -214,8 +214,8 @@ namespace ProceduralPyrotechnics
                         float radius = PartRadius(p);
                         float falloff = 1f - d / zone.Radius;
                         // Skin heat: flux times the part's surface estimate, weaker towards the zone's edge.
-                        double wKW = (double)(zone.FluxPerM2
-                                   * falloff * 2f * Mathf.PI * radius * radius);
+                        double wKW = zone.FluxPerM2
+                                   * falloff * 2f * Mathf.PI * radius * radius;
                         p.AddSkinThermalFlux(wKW);
                     }
                 }

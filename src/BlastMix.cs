@@ -122,26 +122,23 @@ namespace ProceduralPyrotechnics
             p.Fire = (float)Math.Pow(firePart / total, 0.6);
 
             // Weight each colour source by how much of its mass became visible cloud.
-            float deceptive = SootyFuel > 0f ? Math.Min(SootyFuel, Fuel) / Math.Max(1f, Fuel + Oxidizer) * fire : 0f;
-            float hChunk   = Hydrogen > 0f  ? Hydrogen  / Math.Max(1f, Fuel + Oxidizer) * fire : 0f;
+            float sooty = SootyFuel > 0f ? Math.Min(SootyFuel, Fuel) / Math.Max(1f, Fuel + Oxidizer) * fire : 0f;
+            float hydrogen = Hydrogen > 0f  ? Hydrogen  / Math.Max(1f, Fuel + Oxidizer) * fire : 0f;
             float hyper    = Hypergolic > 0f ? Hypergolic / Math.Max(1f, Fuel + Oxidizer + Mono) * (fire + Mono) : 0f;
-            float solids = Solid;
             float mono   = Mono * (1f - Clamp01(hyper / Math.Max(1f, Mono)));
             // What is left of the burning mass after the other sources.
-            float fuelLeft = Math.Max(0f, fire - deceptive - hChunk - hyper - solids * 0.3f - Mono * 0.7f);
-            float dust = vapour;
-            float food = Dust;
+            float fuelLeft = Math.Max(0f, fire - sooty - hydrogen - hyper - Solid * 0.3f - Mono * 0.7f);
             float dry  = (float)(dryPart / Math.Max(1e-6, Cube(fuelRadius)) * 1000.0) * 0.5f;
-            float weightSum = deceptive + hChunk + hyper + solids + mono + fuelLeft + dust + food + dry + 1e-6f;
+            float weightSum = sooty + hydrogen + hyper + Solid + mono + fuelLeft + vapour + Dust + dry + 1e-6f;
 
-            AddLook(p, deceptive / weightSum, 0.82f, 0.78f, 0.74f, 0.65f, 1.15f, 1f); // sooty hydrocarbon smoke
+            AddLook(p, sooty / weightSum,     0.82f, 0.78f, 0.74f, 0.65f, 1.15f, 1f); // sooty hydrocarbon smoke
             AddLook(p, fuelLeft / weightSum,   1.05f, 1.02f, 0.98f, 0.30f, 0.9f,  0.85f); // other burning fuel
-            AddLook(p, hChunk / weightSum,    1.75f, 1.75f, 1.78f, 0f,    0.55f, 0.35f); // H2 + air: cool and bright
+            AddLook(p, hydrogen / weightSum,  1.75f, 1.75f, 1.78f, 0f,    0.55f, 0.35f); // H2 + air: cool and bright
             AddLook(p, hyper / weightSum,      1.35f, 0.85f, 0.52f, 0.25f, 1f,   0.80f); // NOx cloud
             AddLook(p, mono / weightSum,       1.40f, 1.30f, 1.12f, 0.10f, 0.7f, 0.55f); // monopropellant exhaust
-            AddLook(p, solids / weightSum,     1.75f, 1.72f, 1.66f, 0.15f, 1.35f, 1.25f); // solid motor: pale fume
-            AddLook(p, dust / weightSum,       1.85f, 1.88f, 1.92f, 0f,    0.55f, 0.3f);  // vapour
-            AddLook(p, food / weightSum,        1.3f, 1.08f, 0.8f,  0f,    0.9f,  0.8f);  // dust
+            AddLook(p, Solid / weightSum,      1.75f, 1.72f, 1.66f, 0.15f, 1.35f, 1.25f); // solid motor: pale fume
+            AddLook(p, vapour / weightSum,     1.85f, 1.88f, 1.92f, 0f,    0.55f, 0.3f);  // vapour
+            AddLook(p, Dust / weightSum,        1.3f, 1.08f, 0.8f,  0f,    0.9f,  0.8f);  // dust
             AddLook(p, dry / weightSum,        1.0f, 0.98f, 0.96f, 0.35f, 0.6f,  0.4f);
 
             // Hydrogen-rich fires burn with a clearer flame.

@@ -39,7 +39,7 @@ namespace ProceduralPyrotechnics
         /// <summary>Base time constant of the shell expansion.</summary>
         private const float BurstTau = 0.06f;
 
-        /// <param name="smokeTime">Configured "Smoke Effect Time" slider (the old overall duration).</param>
+        /// <param name="smokeTime">Configured "Smoke linger" slider (<see cref="Settings.CloudSmokeTime"/>).</param>
         /// <param name="lobes">number of lobes (quality setting)</param>
         /// <param name="profile">per-blast colour/soot/life and burn speed</param>
         public BlastModel(int seed, int lobes, float atmosphere, float groundDepth, float smokeTime, BlastProfile profile = null)
@@ -110,23 +110,23 @@ namespace ProceduralPyrotechnics
                 // Lobes ignite a moment later; those along the ejection axis sooner.
                 _delay[i] = betaBase * (float)rng.NextDouble() * (1 - 0.4f * Clamp01(along));
                 _tau[i]   = BurstTau * tauBase * Lerp(0.75f, 1.35f, (float)rng.NextDouble());
-                _fire[i]  = System.Math.Max(0.1f, Clamp01(fire * 1.35f - 0.35f * (float)rng.NextDouble()));
+                _fire[i]  = Math.Max(0.1f, Clamp01(fire * 1.35f - 0.35f * (float)rng.NextDouble()));
 
                 if (i >= Count - flat)                        // mushroom cap against the ground
                 {
                     _dirX[i] *= 0.25f; _dirZ[i] *= 0.25f; _dirY[i] = -0.6f;
                     _dist[i] = 0.6f; _rad[i] = Lerp(0.3f, 0.4f, u);
                     _rise[i] = i == Count - 1 ? 0.3f : 0.55f;
-                    _burn[i] = System.Math.Min(_burn[i], 0.7f * burnScale);
-                    _fire[i] = System.Math.Min(_fire[i], 0.6f);
+                    _burn[i] = Math.Min(_burn[i], 0.7f * burnScale);
+                    _fire[i] = Math.Min(_fire[i], 0.6f);
                 }
             }
 
             float lastBurnEnd = 0f;
-            for (int i = 0; i < Count; i++) lastBurnEnd = System.Math.Max(lastBurnEnd, _burn[i] + _delay[i]);
-            float lifetime = System.Math.Max(1.5f, smokeTime * System.Math.Max(0.2f, Profile.SmokeLife));
+            for (int i = 0; i < Count; i++) lastBurnEnd = Math.Max(lastBurnEnd, _burn[i] + _delay[i]);
+            float lifetime = Math.Max(1.5f, smokeTime * Math.Max(0.2f, Profile.SmokeLife));
             // End of the effect: the smoke lifetime in air, and well after the last lobe stops burning.
-            EndTime = System.Math.Max(Lerp(1.2f, lifetime, Atmosphere), lastBurnEnd * 1.6f + 0.3f);
+            EndTime = Math.Max(Lerp(1.2f, lifetime, Atmosphere), lastBurnEnd * 1.6f + 0.3f);
         }
 
         /// <summary>Time after which the whole expanded cloud is invisible.</summary>
@@ -141,7 +141,7 @@ namespace ProceduralPyrotechnics
         public bool Evaluate(float t, float[] pos, float[] state, float[] rest, float[] boundsMin, float[] boundsMax)
         {
             float vac = 1 - Atmosphere;
-            t = System.Math.Max(0f, t);
+            t = Math.Max(0f, t);
 
             // Global expansion: fast in thin air, slow in dense air.
             float scale = 1f + Atmosphere * 0.32f * t + vac * 2.2f * t;
@@ -154,15 +154,15 @@ namespace ProceduralPyrotechnics
             float vertical = 1f - 0.4f * turn * Atmosphere;
 
             // Density factor: thins quickly with expansion in vacuum, slowly in air.
-            float wind = 1f / (1f + 0.22f * t);
-            wind = Lerp((float)System.Math.Exp(-t * 2.2f) / (scale * scale), wind, Atmosphere);
+            float density = 1f / (1f + 0.22f * t);
+            density = Lerp((float)Math.Exp(-t * 2.2f) / (scale * scale), density, Atmosphere);
             float minY = float.PositiveInfinity, minX = minY, minZ = minY;
             float maxY = float.NegativeInfinity, maxX = maxY, maxZ = maxY;
 
             for (int i = 0; i < Count; i++)
             {
-                float lt = System.Math.Max(0f, t - _delay[i]);
-                float shell = 1f - (float)System.Math.Exp(-lt / _tau[i]);
+                float lt = Math.Max(0f, t - _delay[i]);
+                float shell = 1f - (float)Math.Exp(-lt / _tau[i]);
                 float entrain = vac * 1.8f * lt;                 // in vacuum the shell keeps coasting outward
                 float d = _dist[i] * (shell + entrain);
                 float x = _dirX[i] * d * lateral;
@@ -179,19 +179,19 @@ namespace ProceduralPyrotechnics
                     {
                         float excess = cap - y;
                         y = cap;
-                        float r = (float)System.Math.Sqrt(x * x + z * z);
-                        float stretch = 1f + excess * 1.4f / System.Math.Max(0.15f, r + 0.15f);
+                        float r = (float)Math.Sqrt(x * x + z * z);
+                        float stretch = 1f + excess * 1.4f / Math.Max(0.15f, r + 0.15f);
                         x *= stretch;
                         z *= stretch;
                     }
                 }
 
                 float bn = (lt / _burn[i]);
-                float fire = _fire[i] * (float)System.Math.Exp(-2.3f * bn * bn);
+                float fire = _fire[i] * (float)Math.Exp(-2.3f * bn * bn);
 
                 int k = i * 4;
                 pos[k] = x;     pos[k + 1] = y;     pos[k + 2] = z; pos[k + 3] = rad;
-                state[k] = fire; state[k + 1] = wind; state[k + 2] = _rad[i] / System.Math.Max(1e-4f, rad); state[k + 3] = 0;
+                state[k] = fire; state[k + 1] = density; state[k + 2] = _rad[i] / Math.Max(1e-4f, rad); state[k + 3] = 0;
                 rest[k]     = _dirX[i] * _dist[i]; rest[k + 1] = _dirY[i] * _dist[i]; rest[k + 2] = _dirZ[i] * _dist[i]; rest[k + 3] = 0;
 
                 // The bounding box must contain the whole surface: the renderer clips against it.
@@ -202,7 +202,7 @@ namespace ProceduralPyrotechnics
             }
 
             // Nothing goes below the ground the blast stands on.
-            if (!float.IsInfinity(GroundDepth)) minY = System.Math.Max(minY, -GroundDepth - 1f);
+            if (!float.IsInfinity(GroundDepth)) minY = Math.Max(minY, -GroundDepth - 1f);
 
             boundsMin[0] = minX; boundsMin[1] = minY; boundsMin[2] = minZ;
             boundsMax[0] = maxX; boundsMax[1] = maxY; boundsMax[2] = maxZ;
@@ -221,8 +221,8 @@ namespace ProceduralPyrotechnics
             float s = 0f;
             for (int i = 0; i < Count; i++)
             {
-                float bn = System.Math.Max(0f, t - _delay[i]) / _burn[i];
-                s += _fire[i] * (float)System.Math.Exp(-2.3f * bn * bn);
+                float bn = Math.Max(0f, t - _delay[i]) / _burn[i];
+                s += _fire[i] * (float)Math.Exp(-2.3f * bn * bn);
             }
             return s / Count;
         }
@@ -231,7 +231,7 @@ namespace ProceduralPyrotechnics
         public float FireEndTime()
         {
             float e = 0f;
-            for (int i = 0; i < Count; i++) e = System.Math.Max(e, _delay[i] + _burn[i] * 1.4f);
+            for (int i = 0; i < Count; i++) e = Math.Max(e, _delay[i] + _burn[i] * 1.4f);
             return e;
         }
 

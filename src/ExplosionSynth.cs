@@ -139,7 +139,7 @@ namespace ProceduralPyrotechnics
                 ButterBandpassInPlace(seg, r.Uniform(300, 600), r.Uniform(1100, 2000), sr, 4);
                 double decay = sr * r.Uniform(0.004, 0.012);
                 // Fragment strength falls off later in the burst.
-                double gain = r.Uniform(0.03, 0.09) * (1.0 - 0.5 * (double)start / n);
+                double gain = r.Uniform(0.03, 0.09) * (1.0 - 0.5 * start / n);
                 for (int j = 0; j < len; j++)
                     x[start + j] += seg[j] * Math.Exp(-j / decay) * gain;
             }
@@ -316,9 +316,9 @@ namespace ProceduralPyrotechnics
             // Overlap region for the seamless loop (cross-fade tail length).
             int overlap = Math.Min(n / 4, (int)(sampleRate * 0.25f));
             int total = n + overlap;
-            var raw_out = new float[total];
+            var raw = new float[total];
 
-            double flame = 0, lowState = 0, crackle = 0, crackleRate = 0;
+            double flame = 0, lowState = 0, crackle = 0, crackleAmp = 0;
             // One-pole coefficients (a = exp(-2π·fc/sr)).
             double aLow = Math.Exp(-2d * Math.PI * 180d / sampleRate);
             double aHigh = Math.Exp(-2d * Math.PI * 900d / sampleRate);
@@ -336,26 +336,26 @@ namespace ProceduralPyrotechnics
                 // On average 25 fresh crackle pops per second.
                 if (rng.NextDouble() < 25.0 / sampleRate)
                 {
-                    crackleRate = 0.25 + 0.75 * rng.NextDouble(); // fresh pop amplitude
+                    crackleAmp = 0.25 + 0.75 * rng.NextDouble(); // fresh pop amplitude
                 }
-                crackleRate *= crackleDecay;
-                crackle = crackleRate * (rng.NextDouble() * 2 - 1);
-                raw_out[i] = (float)((flame * 6.0 + (lowState - flame) * 1.5) * flicker + crackle * 0.35);
+                crackleAmp *= crackleDecay;
+                crackle = crackleAmp * (rng.NextDouble() * 2 - 1);
+                raw[i] = (float)((flame * 6.0 + (lowState - flame) * 1.5) * flicker + crackle * 0.35);
             }
 
             // Cross-fade the tail into the head so looping back to index 0 is inaudible.
-            var fireFile = new float[n];
-            for (int i = 0; i < n; i++) fireFile[i] = raw_out[i];
+            var loop = new float[n];
+            for (int i = 0; i < n; i++) loop[i] = raw[i];
             for (int i = 0; i < overlap; i++)
             {
                 float a = (float)i / overlap;
-                fireFile[i] = fireFile[i] * (float)Math.Sqrt(a) + raw_out[n + i] * (float)Math.Sqrt(1 - a);
+                loop[i] = loop[i] * (float)Math.Sqrt(a) + raw[n + i] * (float)Math.Sqrt(1 - a);
             }
             float peak = 1e-6f;
-            for (int i = 0; i < n; i++) peak = Math.Max(peak, Math.Abs(fireFile[i]));
-            for (int i = 0; i < n; i++) fireFile[i] *= 0.8f / peak;
+            for (int i = 0; i < n; i++) peak = Math.Max(peak, Math.Abs(loop[i]));
+            for (int i = 0; i < n; i++) loop[i] *= 0.8f / peak;
 
-            return fireFile;
+            return loop;
         }
 
         private sealed class Rng

@@ -69,7 +69,7 @@ namespace ProceduralPyrotechnics
             BlastProfile p = site.Profile;
 
             // Speed follows the blast radius and its violence.
-            float budget = Mathf.Clamp(site.Radius * 3f, 12f, 50f) * Mathf.Lerp(0.7f, 1.2f, p.Violence);
+            float topSpeed = Mathf.Clamp(site.Radius * 3f, 12f, 50f) * Mathf.Lerp(0.7f, 1.2f, p.Violence);
             bool air = site.GroundDist < 0f || site.GroundDist >= site.Radius * 1.5f;
 
             for (int i = 0; i < n; i++)
@@ -81,7 +81,7 @@ namespace ProceduralPyrotechnics
                 if (!air && Vector3.Dot(dir, site.Up) < 0f) dir = Vector3.Reflect(dir, site.Up);
 
                 float size = partR * UnityEngine.Random.Range(0.12f, 0.42f);
-                float spd = Mathf.Min(55f, budget * UnityEngine.Random.Range(0.3f, 1f) / Mathf.Sqrt(Mathf.Max(0.4f, size)));
+                float spd = Mathf.Min(55f, topSpeed * UnityEngine.Random.Range(0.3f, 1f) / Mathf.Sqrt(Mathf.Max(0.4f, size)));
 
                 f.Size = size;
                 f.G = site.Gravity;
@@ -259,13 +259,13 @@ namespace ProceduralPyrotechnics
         {
             int n = 7;
             Vector3[] rim = new Vector3[n];
-            float yaw = R(rng, 0.1f, 0.35f);
+            float curl = R(rng, 0.1f, 0.35f);
             for (int i = 0; i < n; i++)
             {
                 float a = i * Mathf.PI * 2f / n + R(rng, -0.25f, 0.25f);
                 float rad = R(rng, 0.35f, 0.6f);
                 float x = Mathf.Cos(a) * rad, z = Mathf.Sin(a) * rad * R(rng, 0.5f, 1f);
-                rim[i] = new Vector3(x, yaw * x * x, z);               // turned in a little, like a peeled skin
+                rim[i] = new Vector3(x, curl * x * x, z);               // turned in a little, like a peeled skin
             }
             float t = 0.06f;                                            // the skin is thin, so the edges are visible
 

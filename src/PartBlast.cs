@@ -124,25 +124,25 @@ namespace ProceduralPyrotechnics
         {
             try
             {
-                var pooled = new Bounds();
+                var combined = new Bounds();
                 bool any = false;
                 // Only mesh renderers count; other renderers are skipped
                 foreach (var r in part.GetComponentsInChildren<Renderer>())
                 {
                     if (r == null) continue;
                     if (r is MeshRenderer || r is SkinnedMeshRenderer)
-                        Encapsulate(ref pooled, ref any, r.bounds);
+                        Encapsulate(ref combined, ref any, r.bounds);
                 }
                 if (!any) // no renderers: enabled non-trigger colliders instead
                 {
                     foreach (var c in part.GetComponentsInChildren<Collider>())
                     {
                         if (c == null || c.isTrigger || !c.enabled) continue;
-                        Encapsulate(ref pooled, ref any, c.bounds);
+                        Encapsulate(ref combined, ref any, c.bounds);
                     }
                 }
                 if (!any) return 0f;
-                var s = pooled.size;
+                var s = combined.size;
                 return (s.x + s.y + s.z) / 6f; // half the mean extent
             }
             catch { return 0f; }

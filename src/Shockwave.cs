@@ -50,8 +50,7 @@ namespace ProceduralPyrotechnics
             GameObject go = new GameObject("ProceduralPyrotechnicShock");
             go.transform.position = site.Position;
             Last = go.AddComponent<Shockwave>();
-            Shockwave sw = Last;
-            sw.Build(site, Mathf.Clamp01(Mathf.Log10(s / 8f) * 0.8f + 0.2f));
+            Last.Build(site, Mathf.Clamp01(Mathf.Log10(s / 8f) * 0.8f + 0.2f));
         }
 
         private void Build(BlastSite site, float strength)
@@ -91,7 +90,7 @@ namespace ProceduralPyrotechnics
             // decelerating.
             if (Settings.Instance.EnableGroundDust && site.GroundDist >= 0f && site.GroundDist < r * 2f)
             {
-                float W = strength * (1f - Mathf.Clamp01(site.GroundDist / (r * 2f)));
+                float surgeStrength = strength * (1f - Mathf.Clamp01(site.GroundDist / (r * 2f)));
                 ParticleSystem surge = NewSystem("ShockDust", ProceduralPyrotechnic.DustMaterial());
                 ProceduralPyrotechnic.UseAtlas(surge);
                 float extent = Mathf.Min(r * 0.3f, 7f);
@@ -104,11 +103,11 @@ namespace ProceduralPyrotechnics
                 sm.startSize = new ParticleSystem.MinMaxCurve(extent * 0.6f, extent);
                 sm.startRotation = new ParticleSystem.MinMaxCurve(-0.12f, 0.12f);
                 sm.maxParticles = 128;
-                ParticleSystem.ShapeModule jm = surge.shape;
-                jm.enabled = true;
-                jm.shapeType = ParticleSystemShapeType.Circle;
-                jm.radius = r * 0.6f;
-                jm.radiusThickness = 0.15f;
+                ParticleSystem.ShapeModule shape = surge.shape;
+                shape.enabled = true;
+                shape.shapeType = ParticleSystemShapeType.Circle;
+                shape.radius = r * 0.6f;
+                shape.radiusThickness = 0.15f;
                 ParticleSystem.LimitVelocityOverLifetimeModule lv = surge.limitVelocityOverLifetime;
                 lv.enabled = true;
                 lv.limit = new ParticleSystem.MinMaxCurve(r * 0.4f);
@@ -125,10 +124,10 @@ namespace ProceduralPyrotechnics
                 cc.enabled = true;
                 float lit = Mathf.Max(0.12f, site.Daylight);
                 Color dust = site.GroundIsWater ? new Color(0.85f, 0.88f, 0.9f) : new Color(0.6f, 0.55f, 0.47f);
-                float peak = Mathf.Clamp01(0.55f * W + 0.1f) * site.Atmosphere;
+                float peak = Mathf.Clamp01(0.55f * surgeStrength + 0.1f) * site.Atmosphere;
                 cc.color = Grad(dust * lit, new[] { A(0f, 0f), A(peak, 0.06f), A(peak * 0.45f, 0.45f), A(0f, 1f) });
 
-                int count = Mathf.Clamp(Mathf.RoundToInt(24f + r * 2.5f * W), 16, 120);
+                int count = Mathf.Clamp(Mathf.RoundToInt(24f + r * 2.5f * surgeStrength), 16, 120);
                 surge.Emit(count);
                 _life = Mathf.Max(_life, 2.8f);
             }
