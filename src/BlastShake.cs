@@ -63,16 +63,14 @@ namespace ProceduralPyrotechnics
         public override Vector3 UpdateLocalPosition(Vector3 defaultPos, Vector3 currPos, float m, Views viewMask)
         {
             if ((views & viewMask) == 0 || m == 0f || _jolts.Count == 0) return currPos;
-            float amp;
-            Vector3 p = Sample(out amp);
+            Vector3 p = Sample(out _);
             return currPos + p * (0.35f * m * linFactor);
         }
 
         public override Quaternion UpdateLocalRotation(Quaternion defaultRot, Quaternion currRot, float m, Views viewMask)
         {
             if ((views & viewMask) == 0 || m == 0f || _jolts.Count == 0) return currRot;
-            float amp;
-            Vector3 p = Sample(out amp);
+            Vector3 p = Sample(out _);
             return currRot * Quaternion.Euler(p.x * 1.4f * m * rotFactor, p.y * 1.4f * m * rotFactor, p.z * 0.5f * m * rotFactor);
         }
     }

@@ -82,7 +82,7 @@ namespace ProceduralPyrotechnics
                 s.EnableCameraShake = false;
                 Shockwave.Last = null;
 
-                Vector3 up = (Vector3)(vessel.CoM - (Vector3d)body.position).normalized;
+                Vector3 up = (Vector3)(vessel.CoM - body.position).normalized;
                 Camera cam = Shockwave.MainCamera();
                 // Place the test shot behind the camera and below the vessel, out of view.
                 Vector3 side = cam != null ? -cam.transform.forward : -up;

@@ -46,7 +46,7 @@ namespace ProceduralPyrotechnics
 
         public static ExplosionSound Instance { get; private set; }
 
-        /// <summary>Voices currently sounding (0 when inactive) — read by the HUD.</summary>
+        /// <summary>Voices currently sounding (0 when inactive).</summary>
         public static int ActiveCount
         {
             get
@@ -130,7 +130,6 @@ namespace ProceduralPyrotechnics
                 {
                     int seed = Interlocked.Increment(ref _seedCounter) * 397
                         ^ System.Environment.TickCount ^ (b * 7919 + v * 104729);
-                    float seedGain = volume;
                     _jobs.Add(new Job
                     {
                         Bucket = b,
@@ -138,7 +137,7 @@ namespace ProceduralPyrotechnics
                         Task = Task.Run(() =>
                         {
                             float[] pcm = ExplosionSynth.Synthesize(mag, seed, SampleRate, 1);
-                            ApplyGain(pcm, seedGain);
+                            ApplyGain(pcm, volume);
                             return pcm;
                         })
                     });

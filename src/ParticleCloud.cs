@@ -44,7 +44,6 @@ namespace ProceduralPyrotechnics
         public static ParticleCloud Create(BlastSite site)
         {
             var s = Settings.Instance;
-            var body = site.Body;
             Vector3 pos = site.Position, up = site.Up;
             float radius = site.Radius;
 
@@ -146,7 +145,6 @@ namespace ProceduralPyrotechnics
                 float radial = 1f - o.magnitude;
                 float geoHot = Mathf.Clamp01(1.35f - hot * 1.35f);
                 float diff = Mathf.Clamp01(hot * Mathf.Lerp(0.6f + 0.4f * radial, radial, geoHot) * _jitter[i] * 0.9f);
-                float brightT = diff;
                 // Blend from lit smoke to fire colour as the puff heat rises through 0.22..0.55.
                 float wrap = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.22f, 0.55f, diff));
                 Vector3 softN = o.normalized * 0.5f; // softened ball normal
@@ -169,7 +167,7 @@ namespace ProceduralPyrotechnics
                 Color smokeC = Color.Lerp(Color.white, new Color(0.42f, 0.36f, 0.32f), Mathf.Clamp01(hot * 2.5f)); // scorched tint where the lobe is hot
                 smokeC *= _smokeTint * (1f - 0.30f * _soot * (1f - wrap)); // soot darkens only the unlit parts
                 Color litSmoke = _albedo * smokeC * (_sunCol * dotNS + _ambient * skyG + new Color(1f, 0.36f, 0.07f) * (tintOrange * 0.6f)) * Mathf.Lerp(0.55f, 1f, _atmo);
-                Color col = Color.Lerp(litSmoke, FireColor(brightT) * Mathf.Max(0.2f, _fireGain), wrap);
+                Color col = Color.Lerp(litSmoke, FireColor(diff) * Mathf.Max(0.2f, _fireGain), wrap);
                 // Opacity: smoke amount, feathered towards the lobe edge, times the fade-out.
                 col.a = Mathf.Clamp01(smoke * 1.15f) * Mathf.Lerp(0.55f, 1f, radial) * scale;
 
@@ -188,7 +186,7 @@ namespace ProceduralPyrotechnics
 
                 _puffBuf[i].position = t.TransformPoint(pos); // world-space system: write world positions
                 _puffBuf[i].startSize = size * _radius;
-                _puffBuf[i].startColor = (Color32)Clamp(col);
+                _puffBuf[i].startColor = Clamp(col);
                 _puffBuf[i].remainingLifetime = 1000f;
             }
             _puffs.SetParticles(_puffBuf, _puffBuf.Length);
@@ -204,7 +202,7 @@ namespace ProceduralPyrotechnics
                 g.a = 1f;
                 _glowBuf[emitted].position = t.TransformPoint(Lobe(l));
                 _glowBuf[emitted].startSize = 2f * _pos[h + 3] * _radius;   // lobe diameter in world units
-                _glowBuf[emitted].startColor = (Color32)Clamp(g);
+                _glowBuf[emitted].startColor = Clamp(g);
                 _glowBuf[emitted].remainingLifetime = 1000f;
                 emitted++;
             }
