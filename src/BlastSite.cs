@@ -94,8 +94,8 @@ namespace ProceduralPyrotechnics
             }
 
             // Gravity only matters with ground underfoot or air around, and only with a body to pull.
-            bool windRelevant = site.GroundDist >= 0f || atmo > 0.01f;
-            site.Gravity = windRelevant && body != null
+            bool gravityMatters = site.GroundDist >= 0f || atmo > 0.01f;
+            site.Gravity = gravityMatters && body != null
                 ? (Vector3)FlightGlobals.getGeeForceAtPosition(position)
                 : Vector3.zero;
 

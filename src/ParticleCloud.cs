@@ -150,11 +150,11 @@ namespace ProceduralPyrotechnics
                 Vector3 softN = o.normalized * 0.5f; // softened ball normal
                 // Shading normal: the puff's direction from the cloud centre plus the softened ball normal,
                 // lit by the sun, the sky from above and an orange glow from the hot lobes nearby.
-                Vector3 sunL, sideN; float dotNS, tintOrange;
+                Vector3 normal, sideN; float dotNS, tintOrange;
                 Vector3 side = pos - cloudCentre;
-                sideN = softN + side.normalized; sunL = sideN.normalized;
-                dotNS = _sunVis * Mathf.Clamp01(Vector3.Dot(sunL, _sunLocal) * 0.6f + 0.4f);
-                float skyG = 0.6f + 0.4f * sunL.y;
+                sideN = softN + side.normalized; normal = sideN.normalized;
+                dotNS = _sunVis * Mathf.Clamp01(Vector3.Dot(normal, _sunLocal) * 0.6f + 0.4f);
+                float skyG = 0.6f + 0.4f * normal.y;
                 tintOrange = 0f;
                 for (int l2 = 0; l2 < n; l2++)
                 {
